@@ -69,14 +69,14 @@ namespace EasyGame
 			Logged?.Invoke(level, line);
 		}
 
-		class Lazy
+		class LazyFormat
 		{
 			public object Value;
 			public override string ToString() { return Format(Value); }
 		}
 
 		/// <summary>Renders arrays and data objects field by field, once the line is formatted.</summary>
-		public static object FormatObjectLazy(object value) { return new Lazy { Value = value }; }
+		public static object FormatObjectLazy(object value) { return new LazyFormat { Value = value }; }
 
 		static string Format(object value)
 		{

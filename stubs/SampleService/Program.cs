@@ -70,7 +70,8 @@ static class Program
             if (kind == -1)
             {
                 lock (Pending) { method = Pending[id]; Pending.Remove(id); }
-                if (frame.ReadInt() is int code && code != 0)
+                int code = frame.ReadInt();
+                if (code != 0)
                 {
                     frame.Read(out text);
                     Console.WriteLine("{0} error {1}: {2}", method, code, text);
