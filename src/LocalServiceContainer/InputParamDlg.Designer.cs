@@ -27,9 +27,10 @@ namespace LocalServiceContainer
                 label.AutoSize = true;
                 label.Name = p.Name;
                 label.Text = p.Name + ": ";
+                label.Font = Font;
 
-                label.Location = new System.Drawing.Point(120 - label.Size.Width, totalHeight);
-                input.Location = new System.Drawing.Point(80, totalHeight);
+                label.Location = new System.Drawing.Point(120 - label.PreferredWidth, totalHeight);
+                input.Location = new System.Drawing.Point(120, totalHeight);
                 input.Size = new System.Drawing.Size(250, 22);
 
                 Inputs.Add(input);

@@ -107,6 +107,12 @@ public class ContainerTests : IDisposable
 		Assert.Contains("info: {Name=Sample2, IP=127.0.0.1, Status=Running", Pannel("Sample1"));
 		Assert.Contains("info error -3: the service is not exist!", Pannel("Sample1"));
 		Assert.DoesNotContain("broadcast from", Pannel("Sample1"));
+		using (var dlg = new InputParamDlg())
+		{
+			dlg.CreateParamters(((ServiceInstance)Row("Sample1").Tag).ClassData.Commands.First(command => command.Name == "broadcast").Parameters);
+			foreach (var input in dlg.Inputs)
+				Assert.DoesNotContain(dlg.Controls.OfType<Label>(), label => label.Bounds.IntersectsWith(input.Bounds));
+		}
 	}
 
 	[Fact]
