@@ -111,7 +111,7 @@ namespace EasyGame
 
 				// Status 0 is written only after the handler returns, so a throwing handler never
 				// produces a success header.
-				__writer.Write((System.Int32)0);
+				__writer.Write(0);
 				Log.Debug("Reply({0}, r{1}) {2}", __session.ID, rpcId, Log.FormatObjectLazy(ret));
 				__writer.Write(ret);
 			}
@@ -155,7 +155,7 @@ namespace EasyGame
 					(Session)(__session.GetSession()),
 					 prefix);
 
-				__writer.Write((System.Int32)0);
+				__writer.Write(0);
 				Log.Debug("Reply({0}, r{1}) {2}", __session.ID, rpcId, Log.FormatObjectLazy(ret));
 				__writer.Write(ret);
 			}
@@ -217,7 +217,7 @@ namespace EasyGame
 					 serviceName, 
 					 monitorDescription);
 
-				__writer.Write((System.Int32)0);
+				__writer.Write(0);
 				Log.Debug("Reply({0}, r{1}) {2}", __session.ID, rpcId, ret);
 				__writer.Write(ret);
 			}

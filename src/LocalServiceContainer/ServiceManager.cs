@@ -71,7 +71,6 @@ namespace LocalServiceContainer
         }
         private void LoadServiceConfigs(XmlNodeList cfgs)
         {
-            var app = EasyGame.Configuration<AppSetting>.AppSettings;
             for (int i = 0; i < cfgs.Count; i++)
             {
                 var item = new ServiceConfig.ServiceConfigData(cfgs.Item(i));
@@ -221,8 +220,7 @@ namespace LocalServiceContainer
                 EasyGame.Log.Error("the service status is: {0}", service.Status);
                 throw new EasyGame.ServiceException(-5, "service status error");
             }
-            var ip = session.Endpoint.Address.ToString();
-            service.IP = ip;
+            service.IP = session.Endpoint.Address.ToString();
             service.Connection = session.Connection;
             session.UserData = service;
             // Resetting LastUpdate keeps the heartbeat check from counting the startup time as
